@@ -56,6 +56,7 @@ namespace BLE_Sensors_Download
         private byte[] m_abUSBPacket;
         private int m_nMaxProgressBytes;
         private bool m_bProgrammedOK;
+        private bool m_bCloseAsked;
 
         private BackgroundWorker FlashUpdateWorker;
         private BackgroundWorker CommsRXWorker;
@@ -179,6 +180,9 @@ namespace BLE_Sensors_Download
             CommsRXWorker = new BackgroundWorker();
             CommsRXWorker.DoWork += new DoWorkEventHandler(CommsRXWorker_DoWork);
             CommsRXWorker.WorkerSupportsCancellation = true;
+            // m_bPortOpen is shared with the update thread, and the receive loop only reads HID
+            // while it is true. It is cleared before either worker starts.
+            m_bPortOpen = false;
             CommsRXWorker.RunWorkerAsync();
 
             StartBackgroundWorker();
@@ -209,10 +213,11 @@ namespace BLE_Sensors_Download
         protected override void OnClosing(CancelEventArgs e)
         {
             // Closing during an update only asks the worker to stop. The close goes ahead from the
-            // Completed handler once the worker reports Cancelled.
+            // Completed handler once the worker ends.
             if (FlashUpdateWorker.IsBusy)
             {
                 FlashUpdateWorker.CancelAsync();
+                m_bCloseAsked = true;
                 e.Cancel = true;
             }
 
@@ -300,8 +305,9 @@ namespace BLE_Sensors_Download
             pbProgress.Value = 0;
 
             // When started with an argument, the run is unattended: the window closes after one
-            // attempt, and Main returns the exit code.
-            if (!String.IsNullOrEmpty(m_strParameter))
+            // attempt, and Main returns the exit code. A close asked for during the attempt also
+            // goes ahead here.
+            if (!String.IsNullOrEmpty(m_strParameter) || m_bCloseAsked)
                 Close();
         }
 
@@ -346,6 +352,9 @@ namespace BLE_Sensors_Download
             // Reset so that a missing 0x0010 reply leaves 0, which has no firmware entry and makes
             // CheckCorrectUnit fail.
             m_u16ProductID = 0;
+
+            // Clear any stale PAD responses, such as a reply that came after an earlier timeout
+            while ( m_semaphorePADIn.CurrentCount != 0 ) m_semaphorePADIn.Wait();
 
             StartConnection();
 
@@ -598,6 +607,9 @@ namespace BLE_Sensors_Download
 
             if (nFinalBytesCount > m_u32FirmwareSizeMax) return false;
 
+            // Room for a block of the unit's packet size plus 8 header and trailer bytes
+            m_abBuf = new byte[m_u16PacketSize + 8];
+
             // The start address only sets where the loop begins and ends. The block data always
             // comes from m_abMainFirmware by offset.
             for (u32i = m_uMainAppStartAddress; u32i < m_uMainAppStartAddress + nFinalBytesCount; u32i += m_u16PacketSize)
@@ -614,7 +626,7 @@ namespace BLE_Sensors_Download
                 m_abBuf[2] = 0x01;
                 m_abBuf[3] = 0x00;
 
-                for (int i = 0; i < 256; i++)
+                for (int i = 0; i < m_u16PacketSize; i++)
                 {
                     m_abBuf[4 + i] = m_abMainFirmware[nBytesSent++];
                     // The sum is taken over the plain image byte before the XOR below. uint
@@ -624,10 +636,10 @@ namespace BLE_Sensors_Download
                     m_abBuf[4 + i] = (Byte)(m_abBuf[4 + i] ^ 0x41);
                 }
 
-                m_abBuf[0 + 4 + 256] = 0;
-                m_abBuf[1 + 4 + 256] = 0;
-                m_abBuf[2 + 4 + 256] = 0;
-                m_abBuf[3 + 4 + 256] = 0;
+                m_abBuf[0 + 4 + m_u16PacketSize] = 0;
+                m_abBuf[1 + 4 + m_u16PacketSize] = 0;
+                m_abBuf[2 + 4 + m_u16PacketSize] = 0;
+                m_abBuf[3 + 4 + m_u16PacketSize] = 0;
 
                 // Cleared before each send so a result from the previous block cannot count for
                 // this one.
@@ -638,7 +650,7 @@ namespace BLE_Sensors_Download
                 // Send
                 //
 
-                Serial_SendPADs(m_abBuf, 256 + 8);
+                Serial_SendPADs(m_abBuf, m_u16PacketSize + 8);
 
                 // Each reply releases the semaphore once, so each Wait consumes exactly one reply.
                 // After 500 ms with no reply the step fails.
@@ -772,10 +784,6 @@ namespace BLE_Sensors_Download
             Thread.CurrentThread.Priority = ThreadPriority.AboveNormal;
 
             int nTotalDataSize = 0;
-
-            // m_bPortOpen is shared with the update thread. This loop only reads HID while it is
-            // true.
-            m_bPortOpen = false;
 
             Boolean bDiscardExtra = false;
 

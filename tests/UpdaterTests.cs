@@ -40,10 +40,12 @@ namespace BLE_Sensors_Download.Tests
             File.Delete(m_strImageFile);
         }
 
-        [Fact]
-        public void UpdatesTheUnitWithTheImageOfItsProductID()
+        [Theory]
+        [InlineData(256)]
+        [InlineData(128)]
+        public void UpdatesTheUnitWithTheImageOfItsProductID(int nPacketSize)
         {
-            Assert.Equal(0, RunUnattended(1));
+            Assert.Equal(0, RunUnattended(1, nPacketSize));
 
             byte[] abResource = File.ReadAllBytes(Path.Combine(m_strDir, "../../../../src/Resources/1100_Temperature.X.production.unified.bin"));
 
@@ -88,9 +90,9 @@ namespace BLE_Sensors_Download.Tests
             Assert.False(m_procUpdater.HasExited);
         }
 
-        private int RunUnattended(int nProductID)
+        private int RunUnattended(int nProductID, int nPacketSize = 256)
         {
-            PlugInUnit(nProductID);
+            PlugInUnit(nProductID, nPacketSize);
             m_procUpdater = Start("BLE_Sensors_Download.exe", "auto");
 
             Assert.True(m_procUpdater.WaitForExit(60000));
@@ -98,9 +100,9 @@ namespace BLE_Sensors_Download.Tests
             return m_procUpdater.ExitCode;
         }
 
-        private void PlugInUnit(int nProductID)
+        private void PlugInUnit(int nProductID, int nPacketSize = 256)
         {
-            m_procUnit = Start("StandInUnit.exe", nProductID + " \"" + m_strImageFile + "\"");
+            m_procUnit = Start("StandInUnit.exe", nProductID + " \"" + m_strImageFile + "\" " + nPacketSize);
         }
 
         private Process Start(string strProgram, string strArguments)

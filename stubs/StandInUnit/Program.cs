@@ -3,7 +3,8 @@
 // bootloader for the updater: it listens on loopback at HID_STANDIN_PORT (default 47474), where
 // stubs/MIRORIA_Transports connects in place of USB HID, and prints one line for each command.
 //
-// Usage: StandInUnit.exe PRODUCT_ID [IMAGE_FILE]
+// Usage: StandInUnit.exe PRODUCT_ID [IMAGE_FILE [PACKET_SIZE]], where PACKET_SIZE (bytes per
+// block) is 256 by default.
 //
 
 using System;
@@ -18,11 +19,11 @@ namespace StandInUnit
     {
         private const int REPORT_SIZE = 64;
         private const int REPORT_DATA_SIZE = 59;
-        private const int PACKET_SIZE = 256;
         private const int FIRMWARE_SIZE_MAX = 65536;
 
         private static ushort m_u16ProductID;
         private static string m_strImageFile;
+        private static int m_nPacketSize;
         private static List<byte> m_lstStagedImage = new List<byte>();
 
         static void Main(string[] args)
@@ -32,6 +33,7 @@ namespace StandInUnit
 
             m_u16ProductID = ushort.Parse(args[0]);
             m_strImageFile = args.Length > 1 ? args[1] : null;
+            m_nPacketSize = args.Length > 2 ? int.Parse(args[2]) : 256;
 
             listener.Start();
             Console.WriteLine("unit with product ID " + m_u16ProductID + " plugged in at " + listener.LocalEndpoint);
@@ -76,13 +78,15 @@ namespace StandInUnit
 
                 lstMessage.Clear();
 
-                // PAD: big-endian 2-byte ID, 2-byte length, payload. ID 0 ends the message.
+                // PAD: big-endian 2-byte ID, 2-byte length, payload. ID 0 ends the message. In a
+                // 0xF011 block, bytes 2-3 count telegrams, and the data runs up to the 4-byte trailer.
                 for (int nOffset = 0; nOffset + 4 <= abMessage.Length && (abMessage[nOffset] | abMessage[nOffset + 1]) != 0; )
                 {
-                    byte[] abPayload = new byte[abMessage[nOffset + 2] * 256 + abMessage[nOffset + 3]];
+                    int nID = abMessage[nOffset] * 256 + abMessage[nOffset + 1];
+                    byte[] abPayload = new byte[nID == 0xF011 ? abMessage.Length - nOffset - 8 : abMessage[nOffset + 2] * 256 + abMessage[nOffset + 3]];
 
                     Array.Copy(abMessage, nOffset + 4, abPayload, 0, abPayload.Length);
-                    DoCommand(socket, abMessage[nOffset] * 256 + abMessage[nOffset + 1], abPayload);
+                    DoCommand(socket, nID, abPayload);
                     nOffset += 4 + abPayload.Length;
                 }
             }
@@ -103,18 +107,18 @@ namespace StandInUnit
 
                 case 0xF000:
                     m_lstStagedImage.Clear();
-                    Console.WriteLine("0xF000 info: packet size " + PACKET_SIZE + ", max size " + FIRMWARE_SIZE_MAX);
+                    Console.WriteLine("0xF000 info: packet size " + m_nPacketSize + ", max size " + FIRMWARE_SIZE_MAX);
 
-                    List<byte> lstInfo = new List<byte>(ToBigEndian(PACKET_SIZE, 2));
+                    List<byte> lstInfo = new List<byte>(ToBigEndian((uint)m_nPacketSize, 2));
 
                     lstInfo.AddRange(ToBigEndian(FIRMWARE_SIZE_MAX, 4));
                     SendPAD(socket, 0xF010, lstInfo.ToArray());
                     break;
 
                 case 0xF011:
-                    if (m_lstStagedImage.Count + abPayload.Length > FIRMWARE_SIZE_MAX)
+                    if (abPayload.Length != m_nPacketSize || m_lstStagedImage.Count + abPayload.Length > FIRMWARE_SIZE_MAX)
                     {
-                        Console.WriteLine("0xF011 block: past the max size, refused");
+                        Console.WriteLine("0xF011 block of " + abPayload.Length + " bytes: not the packet size or past the max size, refused");
                         SendPAD(socket, 0xF013, new byte[0]);
                         break;
                     }
