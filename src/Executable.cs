@@ -172,10 +172,10 @@ namespace BLE_Sensors_Download
         {
             base.OnLoad(e);
 
-            m_imgConnect = new Bitmap(OnLoad_FindResourceStream("connect.jpg"));
-            m_imgTimer = new Bitmap(OnLoad_FindResourceStream("timer.jpg"));
-            m_imgOK = new Bitmap(OnLoad_FindResourceStream("ok.jpg"));
-            m_imgFail = new Bitmap(OnLoad_FindResourceStream("fail.jpg"));
+            m_imgConnect = new Bitmap(FindResourceStream("connect.jpg"));
+            m_imgTimer = new Bitmap(FindResourceStream("timer.jpg"));
+            m_imgOK = new Bitmap(FindResourceStream("ok.jpg"));
+            m_imgFail = new Bitmap(FindResourceStream("fail.jpg"));
 
             CommsRXWorker = new BackgroundWorker();
             CommsRXWorker.DoWork += new DoWorkEventHandler(CommsRXWorker_DoWork);
@@ -188,7 +188,7 @@ namespace BLE_Sensors_Download
             StartBackgroundWorker();
         }
 
-        private Stream OnLoad_FindResourceStream(string strName)
+        private Stream FindResourceStream(string strName)
         {
             Assembly assembly;
             string strResourceName = null;
@@ -373,7 +373,7 @@ namespace BLE_Sensors_Download
 
             #region Load firmware from resources
 
-            using (Stream streamC = OnLoad_FindResourceStream(strFirmwareResource))
+            using (Stream streamC = FindResourceStream(strFirmwareResource))
             {
                 using (BinaryReader brReader = new BinaryReader(streamC))
                 {
