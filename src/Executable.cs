@@ -373,9 +373,9 @@ namespace BLE_Sensors_Download
 
             #region Load firmware from resources
 
-            using (Stream streamC = FindResourceStream(strFirmwareResource))
+            using (Stream stream = FindResourceStream(strFirmwareResource))
             {
-                using (BinaryReader brReader = new BinaryReader(streamC))
+                using (BinaryReader brReader = new BinaryReader(stream))
                 {
                     byte[] au8Array;
 
@@ -384,7 +384,7 @@ namespace BLE_Sensors_Download
                     au8Array = brReader.ReadBytes((Int32)4);
                     m_uMainAppStartAddress = BitConverter.ToUInt32(au8Array, 0);
 
-                    m_abMainFirmware = brReader.ReadBytes((int)streamC.Length - 4);
+                    m_abMainFirmware = brReader.ReadBytes((int)stream.Length - 4);
                 }
             }
 
@@ -731,23 +731,23 @@ namespace BLE_Sensors_Download
         private bool Serial_SendPADs(byte[] buf, int nSend)
         {
             int nCurrUSBPacketStartOffset = 0;
-            int nPacketsRemaining = nSend;
+            int nBytesRemaining = nSend;
 
             // Split command into USB HID packet size
             do
             {
                 // Same framing as the receive side. A 264-byte block goes out as five reports with
                 // headers 264/59, 205/59, 146/59, 87/59 and 28/28.
-                m_abUSBPacket[0] = (byte)(nPacketsRemaining / 256);
-                m_abUSBPacket[1] = (byte)(nPacketsRemaining % 256);
+                m_abUSBPacket[0] = (byte)(nBytesRemaining / 256);
+                m_abUSBPacket[1] = (byte)(nBytesRemaining % 256);
 
                 int nPacketSize;
 
                 // 3 header bytes plus 59 data bytes make 62, which keeps each chunk inside the
                 // report buffer from ComplexOpen.
-                if (nPacketsRemaining <= 59)
+                if (nBytesRemaining <= 59)
                 {
-                    nPacketSize = nPacketsRemaining;
+                    nPacketSize = nBytesRemaining;
                 }
                 else
                 {
@@ -761,9 +761,9 @@ namespace BLE_Sensors_Download
 
                 if (!Transport_HID.WriteReport(m_abUSBPacket)) return false;
 
-                nPacketsRemaining -= nPacketSize;
+                nBytesRemaining -= nPacketSize;
             }
-            while (nPacketsRemaining > 0);
+            while (nBytesRemaining > 0);
 
             return true;
         }
