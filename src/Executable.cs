@@ -377,12 +377,9 @@ namespace BLE_Sensors_Download
             {
                 using (BinaryReader brReader = new BinaryReader(stream))
                 {
-                    byte[] au8Array;
-
                     // Resource layout: the first 4 bytes are the start address, read in the
                     // machine's byte order (little-endian on Windows), and the rest is the image.
-                    au8Array = brReader.ReadBytes((Int32)4);
-                    m_uMainAppStartAddress = BitConverter.ToUInt32(au8Array, 0);
+                    m_uMainAppStartAddress = BitConverter.ToUInt32(brReader.ReadBytes(4), 0);
 
                     m_abMainFirmware = brReader.ReadBytes((int)stream.Length - 4);
                 }
@@ -896,7 +893,7 @@ namespace BLE_Sensors_Download
                 case 0xF015:
                     // Big-endian 32-bit sum reported by the unit, compared with the sum built in
                     // ProgramHEX.
-                    m_u32LoggerChecksum = (UInt32)((UInt32)ePAD.au8Payload[0] * 256 * 256 * 256 + (UInt32)ePAD.au8Payload[1] * 256 * 256 + (UInt32)ePAD.au8Payload[2] * 256 + ePAD.au8Payload[3]);
+                    m_u32LoggerChecksum = (UInt32)ePAD.au8Payload[0] * 256 * 256 * 256 + (UInt32)ePAD.au8Payload[1] * 256 * 256 + (UInt32)ePAD.au8Payload[2] * 256 + ePAD.au8Payload[3];
                     m_semaphorePADIn.Release();
                     break;
 
